@@ -28,6 +28,7 @@ public class main : MonoBehaviour
     public TextMeshProUGUI nomcaisse2;
     public TextMeshProUGUI statuscaisse;
     public Image caissecolor;
+    public string boardurl = "https://showboard.example/board/board.php";
 
     private int thetime;
     private Vector2 omin, omax;
@@ -242,7 +243,8 @@ public class main : MonoBehaviour
                                 webbindata = null;
                                 showvisual.enabled = false;
                                 expectedimageid = shows[k].id;
-                                StartCoroutine(GetBinRequest("https://showboard.example/board/board.php?r=9$select%20picture1%20from%20prshows%20where%20id=" + shows[k].id + "$1"));
+                                webresult = 0;
+                                StartCoroutine(GetBinRequest(boardurl + "?r=9$select%20picture1%20from%20prshows%20where%20id=" + shows[k].id + "$1"));
                                 webphase = 105;
                             }
 
@@ -483,7 +485,7 @@ public class main : MonoBehaviour
                 break;
             case 2:
                 webresult = 0;
-                StartCoroutine(GetRequest("https://showboard.example/board/board.php?r=9$select%20value%20from%20prstamp$1"));
+                StartCoroutine(GetRequest(boardurl + "?r=9$select%20value%20from%20prstamp$1"));
                 webphase = 3;
                 break;
             case 3:
@@ -507,7 +509,7 @@ public class main : MonoBehaviour
                 else
                 {
                     webresult = 0;
-                    StartCoroutine(GetRequest("https://showboard.example/board/board.php?r=9$select%20id,name,room,firstdateandhour,repeatnumber,excludedates,ltext,stext,resa%20from%20prshows$1"));
+                    StartCoroutine(GetRequest(boardurl + "?r=9$select%20id,name,room,firstdateandhour,repeatnumber,excludedates,ltext,stext,resa%20from%20prshows$1"));
                     webphase = 5;
                 }
                 break;
