@@ -106,9 +106,14 @@ public class tests
         return port;
     }
 
+    static string address(int port)
+    {
+        return $"http://localhost:{port}/board/board.php";
+    }
+
     static string sql(int port, string statement)
     {
-        return new HttpClient().GetStringAsync($"http://localhost:{port}/board/board.php?r=9${Uri.EscapeDataString(statement)}$1").Result;
+        return new HttpClient().GetStringAsync(address(port) + $"?r=9${Uri.EscapeDataString(statement)}$1").Result;
     }
 
     [Fact]
@@ -122,7 +127,7 @@ public class tests
         Console.SetError(errors);
         try
         {
-            main m = start(show(3, "Ancien", 1, "12:00:00"), $"http://localhost:{port}/board/board.php", 1);
+            main m = start(show(3, "Ancien", 1, "12:00:00"), address(port), 1);
             Assert.True(frames(m, () => errors.ToString().Contains("no such table: prstamp")));
             Assert.Equal("Ancien", m.showtitle.text);
 
@@ -148,7 +153,7 @@ public class tests
             + " (2, 'Texte', 1, '2022-07-07 12:30:00', 1, '', 'l', 's', 't', x'3C68746D6C3E'),"
             + $" (3, 'Encore', 1, '2022-07-07 13:30:00', 1, '', 'l', 's', 't', {png})");
         main m = start(string.Join("%%", show(1, "Image", 1, "11:30:00"), show(2, "Texte", 1, "12:30:00"), show(3, "Encore", 1, "13:30:00")),
-            $"http://localhost:{port}/board/board.php");
+            address(port));
         Assert.True(frames(m, () => m.showvisual.enabled && m.showvisual.texture != null));
         Assert.True(frames(m, () => m.showvisual.texture == null, KeyCode.PageUp));
         Assert.Equal("Texte", m.showtitle.text);

@@ -26,8 +26,9 @@ public class board
                 try { c = listener.GetContext(); }
                 catch (Exception) { return; }
                 string q = WebUtility.UrlDecode(c.Request.Url.Query);
+                int first = q.IndexOf('$'), last = q.LastIndexOf('$');
                 byte[] answer;
-                try { answer = run(db, q.Substring(q.IndexOf('$') + 1, q.LastIndexOf('$') - q.IndexOf('$') - 1)); }
+                try { answer = run(db, q.Substring(first + 1, last - first - 1)); }
                 catch (Exception e) { answer = Encoding.UTF8.GetBytes(e.Message); }
                 c.Response.OutputStream.Write(answer);
                 c.Response.Close();
