@@ -242,6 +242,7 @@ public class main : MonoBehaviour
                             {
                                 webbindata = null;
                                 showvisual.enabled = false;
+                                imageid = -1;
                                 expectedimageid = shows[k].id;
                                 webresult = 0;
                                 StartCoroutine(GetBinRequest(boardurl + "?r=9$select%20picture1%20from%20prshows%20where%20id=" + shows[k].id + "$1"));
@@ -411,6 +412,10 @@ public class main : MonoBehaviour
     // Update is called once per frame
     void Update()
     {
+        int now = System.Environment.TickCount;
+        CURTIME += new System.TimeSpan(0, 0, 0, 0, now - thetime);
+        thetime = now;
+
         if(Input.GetKey(KeyCode.PageUp))
         {
             CURTIME = CURTIME + new System.TimeSpan(1, 0, 0);

@@ -93,6 +93,7 @@ public class tests
         Assert.Equal(("12:20:00", "12:20:00", "jeudi 7 juillet 2022", "Midi"), (m.hour.text, m.hour2.text, m.date2.text, m.showtitle.text));
         player.frame(m, KeyCode.DownArrow);
         Assert.Equal("12:19:00", m.hour.text);
+        Assert.True(frames(m, () => m.hour.text == "12:19:01", seconds: 3));
     }
 
     const string png = "x'89504E470D0A1A0A0000000D49484452'";
@@ -158,9 +159,12 @@ public class tests
         Assert.True(frames(m, () => m.showvisual.texture == null, KeyCode.PageUp));
         Assert.Equal("Texte", m.showtitle.text);
         Assert.False(m.showvisual.enabled);
+        Assert.True(frames(m, () => m.showvisual.enabled, KeyCode.PageDown));
+        Assert.Equal("Image", m.showtitle.text);
 
-        // The server is away when the next picture is asked for: the board asks again at its next round.
+        // The server is away when the next pictures are asked for: the board asks again at its next round.
         listener.Stop();
+        player.frame(m, KeyCode.PageUp);
         frames(m, () => false, KeyCode.PageUp, 1);
         listener = board.start(port, file);
         Assert.True(frames(m, () => m.showvisual.enabled && m.showvisual.texture != null));
