@@ -36,7 +36,7 @@ public class tests
     }
 
     [Fact]
-    public void job1_saved_schedule_shows_the_next_show_without_server()
+    public void saved_schedule_shows_the_next_show_without_server()
     {
         main m = start(show(1, "Soir", 1, "20:30:00") + "%%" + show(2, "Matin", 1, "11:30:00"));
         Assert.True(m.normaltemplate.activeSelf);
@@ -48,7 +48,7 @@ public class tests
     }
 
     [Fact]
-    public void job2_rules_of_the_next_show()
+    public void rules_of_the_next_show()
     {
         main m = start(string.Join("%%",
             show(1, "Passé", 1, "11:17:00"),
@@ -71,7 +71,7 @@ public class tests
     }
 
     [Fact]
-    public void job3_arrows_switch_the_box_office()
+    public void arrows_switch_the_box_office()
     {
         main m = start(string.Join("%%", show(1, "B", 0, "13:00:00"), show(2, "Z", 1, "13:00:00"), show(3, "O", 2, "13:00:00")));
         player.frame(m, KeyCode.RightArrow);
@@ -85,7 +85,7 @@ public class tests
     }
 
     [Fact]
-    public void job4_keys_move_the_clock()
+    public void keys_move_the_clock()
     {
         main m = start(show(1, "Matin", 1, "11:30:00") + "%%" + show(2, "Midi", 1, "13:00:00"));
         Assert.Equal(("11:20:00", "jeudi 7 juillet 2022", "Matin"), (m.hour.text, m.date.text, m.showtitle.text));
@@ -118,7 +118,7 @@ public class tests
     }
 
     [Fact]
-    public void job5_sync_downloads_a_new_schedule_and_survives_a_bad_answer()
+    public void sync_downloads_a_new_schedule_and_survives_a_bad_answer()
     {
         int port = freeport();
         HttpListener listener = board.start(port, Path.GetTempFileName());
@@ -145,7 +145,7 @@ public class tests
     }
 
     [Fact]
-    public void job6_picture_of_the_show_and_a_failed_download()
+    public void picture_of_the_show_and_a_failed_download()
     {
         int port = freeport();
         string file = Path.GetTempFileName();
