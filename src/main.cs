@@ -30,7 +30,7 @@ public class main : MonoBehaviour
     public Image caissecolor;
     public string boardurl = "https://showboard.example/board/board.php";
 
-    private int thetime;
+    private int frametick;
     private Vector2 omin, omax;
     float vpos;
 
@@ -53,7 +53,7 @@ public class main : MonoBehaviour
         public int room;
         public System.DateTime firstdh;
         public uint repeat;
-        public List<System.DateTime> exlud = new List<System.DateTime>();
+        public List<System.DateTime> excludeddates = new List<System.DateTime>();
         public byte[] img;
         public string ltext;
         public string stext;
@@ -88,7 +88,7 @@ public class main : MonoBehaviour
         omax = new Vector2(RC.offsetMax.x, RC.offsetMax.y);
         omin = new Vector2(RC.offsetMin.x, RC.offsetMin.y);
 
-        thetime = System.Environment.TickCount;
+        frametick = System.Environment.TickCount;
 
         Screen.SetResolution(2160, 3840, true);
         Screen.sleepTimeout = SleepTimeout.NeverSleep;
@@ -307,7 +307,7 @@ public class main : MonoBehaviour
                 foreach(string z  in exs)
                 {
                     System.DateTime exd;
-                    if(System.DateTime.TryParse(z, out exd)) { os.exlud.Add(exd); }
+                    if(System.DateTime.TryParse(z, out exd)) { os.excludeddates.Add(exd); }
                 }
                 os.ltext = ext[6];
                 os.stext = ext[7];
@@ -320,13 +320,13 @@ public class main : MonoBehaviour
                 for(int i = 0; i<(long)os.repeat; i++)
                 {
                     int j;
-                    for(j = 0; j<os.exlud.Count; j++)
+                    for(j = 0; j<os.excludeddates.Count; j++)
                     {
-                        if (os.exlud[j].Year == curDate.Year)
+                        if (os.excludeddates[j].Year == curDate.Year)
                         {
-                            if (os.exlud[j].Month == curDate.Month)
+                            if (os.excludeddates[j].Month == curDate.Month)
                             {
-                                if (os.exlud[j].Day == curDate.Day)
+                                if (os.excludeddates[j].Day == curDate.Day)
                                 {
                                     break;
                                 }
@@ -334,7 +334,7 @@ public class main : MonoBehaviour
                         }
                     }
 
-                    if(j == os.exlud.Count)
+                    if(j == os.excludeddates.Count)
                     {
                         os.dhlist.Add(curDate);
                     }
@@ -413,8 +413,8 @@ public class main : MonoBehaviour
     void Update()
     {
         int now = System.Environment.TickCount;
-        CURTIME += new System.TimeSpan(0, 0, 0, 0, now - thetime);
-        thetime = now;
+        CURTIME += new System.TimeSpan(0, 0, 0, 0, now - frametick);
+        frametick = now;
 
         if(Input.GetKey(KeyCode.PageUp))
         {
