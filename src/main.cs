@@ -85,8 +85,8 @@ public class main : MonoBehaviour
     {
         CURTIME = new System.DateTime(2022, 07, 07, 11, 20, 0);        //Mes tests
 
-        omax = new Vector2(RC.offsetMax.x, RC.offsetMax.y);
-        omin = new Vector2(RC.offsetMin.x, RC.offsetMin.y);
+        omax = RC.offsetMax;
+        omin = RC.offsetMin;
 
         frametick = System.Environment.TickCount;
 
@@ -199,10 +199,9 @@ public class main : MonoBehaviour
 
                     //On échange
                     showtime aux = nextshows[i];
-                    showtime aux2 = nextshows[j];
 
+                    nextshows[i] = nextshows[j];
                     nextshows[j] = aux;
-                    nextshows[i] = aux2;
                     swapped = true;
                     break;
                 }
@@ -249,8 +248,7 @@ public class main : MonoBehaviour
                                 webphase = 105;
                             }
 
-                            System.TimeSpan dt = new System.TimeSpan();
-                            dt = shows[k].dhlist[j] - today;
+                            System.TimeSpan dt = shows[k].dhlist[j] - today;
 
                             if (dt.TotalSeconds <= 3600)
                             {
@@ -317,7 +315,7 @@ public class main : MonoBehaviour
                 //Time to calculate
                 System.DateTime curDate = os.firstdh;
 
-                for(int i = 0; i<(long)os.repeat; i++)
+                for(int i = 0; i<os.repeat; i++)
                 {
                     int j;
                     for(j = 0; j<os.excludeddates.Count; j++)
