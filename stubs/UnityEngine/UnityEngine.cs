@@ -52,12 +52,7 @@ namespace UnityEngine
         public Vector2 offsetMin, offsetMax;
     }
 
-    public struct Vector2
-    {
-        public float x, y;
-
-        public Vector2(float x, float y) { this.x = x; this.y = y; }
-    }
+    public struct Vector2 { }
 
     public struct Color32
     {
