@@ -30,8 +30,8 @@ public class board
                 byte[] answer;
                 try { answer = run(db, q.Substring(first + 1, last - first - 1)); }
                 catch (Exception e) { answer = Encoding.UTF8.GetBytes(e.Message); }
-                c.Response.OutputStream.Write(answer);
-                c.Response.Close();
+                try { c.Response.OutputStream.Write(answer); c.Response.Close(); }
+                catch (Exception) { }
             }
         }) { IsBackground = true }.Start();
         return listener;
